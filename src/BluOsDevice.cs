@@ -504,11 +504,11 @@ namespace BluOs
 
                 if (responseData.Element("title3") != null)
                 {
-                    if (_title3 != responseData.Element("title3").Value)
+                    // Bullet characters in the third title are replaced with a hyphen before the
+                    // text is compared, stored and sent.
+                    if (_title3 != responseData.Element("title3").Value.Replace('\u2022', '-'))
                     {
                         _title3 = responseData.Element("title3").Value;
-                        // Bullet characters in the third title are replaced with a hyphen before
-                        // the text is stored and sent.
                         _title3 = _title3.Replace('\u2022', '-');
                         SetTitle3TextFeedback(_title3);
                     }
@@ -762,12 +762,13 @@ namespace BluOs
                 SetPlayAllButtonVisiblity(Hide);
 
                 // Resets the rows that presets will fill. Presets show no second line and no
-                // context menu.
+                // context menu and no autoplay button.
                 for (ushort i = 1; i <= _presetsContext.Items.Count; i++)
                 {
                     SetMainListItemType(i, ListItemTypeText);
                     SetMainListItemText2(i, string.Empty);
                     SetMainListItemContextMenuVisibility(i, 0);
+                    SetMainListItemAutoPlayVisibility(i, 0);
                 }
                 
                 SetMainListTitle("Presets");
@@ -838,6 +839,7 @@ namespace BluOs
                 {
                     SetMainListItemType(i, ListItemTypeText);
                     SetMainListItemContextMenuVisibility(i, 1);
+                    SetMainListItemAutoPlayVisibility(i, 0);
                 }
 
                 UpdateQueueItems();
@@ -1148,6 +1150,7 @@ namespace BluOs
                 SetMainListItemText1(j, _browseContext.Items[i].Text1);
                 SetMainListItemText2(j, _browseContext.Items[i].Text2);
                 SetMainListItemContextMenuVisibility(j, _browseContext.Items[i].ContextMenuState);
+                SetMainListItemAutoPlayVisibility(j, _browseContext.Items[i].AutoPlayState);
 
                 j++;
             }
