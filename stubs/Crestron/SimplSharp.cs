@@ -64,11 +64,15 @@ namespace Crestron.SimplSharp
         }
     }
 
+    /// <summary>
+    /// Each callback gets a thread of its own, as the module's callbacks block while they wait
+    /// for replies.
+    /// </summary>
     public static class CrestronInvoke
     {
         public static void BeginInvoke(Action<object> callback)
         {
-            ThreadPool.QueueUserWorkItem(new WaitCallback(callback));
+            new Thread(() => callback(null)) { IsBackground = true }.Start();
         }
     }
 
@@ -135,7 +139,8 @@ namespace Crestron.SimplSharp
     }
 
     /// <summary>
-    /// Calls back on the thread pool after dueTime milliseconds, then every repeatPeriod.
+    /// Calls back after dueTime milliseconds, then every repeatPeriod, each time on a thread of
+    /// its own through CrestronInvoke.
     /// </summary>
     public class CTimer : IDisposable
     {
@@ -143,7 +148,7 @@ namespace Crestron.SimplSharp
 
         public CTimer(Action<object> callback, object userObject, long dueTime, long repeatPeriod)
         {
-            _timer = new Timer(new TimerCallback(callback), userObject, dueTime, repeatPeriod);
+            _timer = new Timer(o => CrestronInvoke.BeginInvoke(unused => callback(o)), userObject, dueTime, repeatPeriod);
         }
 
         public void Stop()
