@@ -375,12 +375,11 @@ namespace BluOs
                 }
                 else
                 {
-                    // With no service element, the current Service object has its name blanked in
-                    // place rather than being replaced. If it came from the dictionary, that
-                    // dictionary entry's Name is cleared too.
+                    // With no service element, the current service becomes a new empty one, so the
+                    // stored Service objects keep their names.
                     if (_currentService.Name != string.Empty)
                     {
-                        _currentService.Name = string.Empty;
+                        _currentService = new Service();
                         SetServiceNameFeedback(string.Empty);
                     }
                 }
@@ -668,10 +667,9 @@ namespace BluOs
                 if (responseData.Element("volume") != null)
                 {
                     // The level is first parsed as signed so that a negative value can be filtered
-                    // out. Zero and negative values never update the stored volume or the
-                    // feedback.
+                    // out. Negative values never update the stored volume or the feedback.
                     var v = short.Parse(responseData.Element("volume").Value);
-                    if (v > 0)
+                    if (v >= 0)
                     {
                         if (_volume != ushort.Parse(responseData.Element("volume").Value))
                         {
@@ -941,16 +939,16 @@ namespace BluOs
 
         public void MainListItemContextSelect(ushort join)
         {
-            // Joins are one-based while list indexes are zero-based. Browse items here are indexed
-            // without adding the page Start.
+            // Joins are one-based while list indexes are zero-based. Browse items hold the whole
+            // level, so the page Start is added; the queue's items hold only the shown page.
             var i = join - 1;
             switch (_currentNavSelection)
             {
                 case NavBrowse:
-                    if (_browseContext.Items[i].ContextMenuKey != null)
+                    if (_browseContext.Items[i + _browseContext.Start].ContextMenuKey != null)
                     {
                         SetContextMenuVisibility(Show);
-                        _httpComm.Get(_deviceAddress + "/Browse?key=" + _browseContext.Items[i].ContextMenuKey, ParseContextMenuResponse);
+                        _httpComm.Get(_deviceAddress + "/Browse?key=" + _browseContext.Items[i + _browseContext.Start].ContextMenuKey, ParseContextMenuResponse);
                     }
                     break;
 
@@ -970,7 +968,7 @@ namespace BluOs
 
         public void MainListItemPlayAll(ushort join)
         {
-            var i = join - 1;
+            var i = join - 1 + _browseContext.Start;
             if (_browseContext.Items[i].AutoPlayUrl != null)
             {
                 _httpComm.Get(_deviceAddress + _browseContext.Items[i].AutoPlayUrl, null);
@@ -1017,7 +1015,7 @@ namespace BluOs
             // starting at 20 gives index 22.
             int i = join - 1 + _browseContext.Start;
 
-            if (i > _browseContext.Items.Count) return;
+            if (i >= _browseContext.Items.Count) return;
 
             if (_browseContext.Items[i].BrowseKey != null)
             {

@@ -56,7 +56,7 @@ namespace BluOs
 			}
 			else
 			{
-				Image = "images/noartwork.jpg";
+				Image = "/images/noartwork.jpg";
 			}
 
 			// Without a url attribute, Url stays null. URLs not already in Play? form are wrapped

@@ -95,8 +95,8 @@ namespace BluOs
         }
 
         /// <summary>
-        /// Unlike UpdateLengthAndEndpoints, Start is never moved and the element form leaves End as
-        /// it was.
+        /// Unlike UpdateLengthAndEndpoints, Start is never moved and End is kept, but for the
+        /// Length - 1 clamp.
         /// </summary>
         public void UpdateLengthOnly(XElement data)
         {
@@ -107,7 +107,6 @@ namespace BluOs
             else if (data.Attribute("length") != null)
             {
                 Length = int.Parse(data.Attribute("length").Value);
-                End = Length > 50 ? 49 : Length - 1;
             }
 
             if (Length == 0)

@@ -90,7 +90,7 @@ namespace BluOs.Tests
         {
             var preset = new PresetItem(Xml("<preset id='1' name='Jazz' url='Radio:s1'/>"));
             Assert.Equal("Play?url=Radio:s1", preset.Url);
-            Assert.Equal("images/noartwork.jpg", preset.Image);
+            Assert.Equal("/images/noartwork.jpg", preset.Image);
             var played = new PresetItem(Xml("<preset id='2' name='Rock' url='/Play?url=x' image='/img/2.png'/>"));
             Assert.Equal(("/Play?url=x", "/img/2.png"), (played.Url, played.Image));
         }
@@ -123,6 +123,20 @@ namespace BluOs.Tests
             Assert.Equal((50, 99), (moved.Start, moved.End));
             moved.UpdateLengthAndEndpoints(Xml("<playlist><length>10</length></playlist>"));
             Assert.Equal((0, 9), (moved.Start, moved.End));
+        }
+
+        [Fact]
+        public void UpdateLengthOnlyKeepsThePageButForTheLastSong()
+        {
+            var queue = Queue(120, 1);
+            queue.NextPage();
+            queue.UpdateLengthOnly(Xml("<playlist length='119'/>"));
+            Assert.Equal((119, 50, 99), (queue.Length, queue.Start, queue.End));
+            queue.NextPage();
+            queue.UpdateLengthOnly(Xml("<playlist><length>118</length></playlist>"));
+            Assert.Equal((100, 117), (queue.Start, queue.End));
+            queue.UpdateLengthOnly(Xml("<playlist length='0'/>"));
+            Assert.Equal((0, 49), (queue.NowPlayingIndex, queue.End));
         }
 
         [Fact]

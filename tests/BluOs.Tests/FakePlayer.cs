@@ -11,7 +11,8 @@ namespace BluOs.Tests
 {
     /// <summary>
     /// A player on 127.0.0.1 at a free port that answers each path and query with the reply a test
-    /// set (`<ok/>` where none is set) and records every request it gets.
+    /// set (`<ok/>` where none is set) and records every request it gets; while Down, it drops
+    /// each connection unanswered.
     /// </summary>
     public sealed class FakePlayer : IDisposable
     {
@@ -20,6 +21,7 @@ namespace BluOs.Tests
         public readonly ConcurrentDictionary<string, string> Replies = new ConcurrentDictionary<string, string>();
         public readonly ConcurrentQueue<string> Requests = new ConcurrentQueue<string>();
         public readonly string Address;
+        public volatile bool Down;
 
         public FakePlayer()
         {
@@ -46,6 +48,11 @@ namespace BluOs.Tests
                     return;
                 }
                 Requests.Enqueue(context.Request.RawUrl);
+                if (Down)
+                {
+                    context.Response.Abort();
+                    continue;
+                }
                 string reply;
                 var body = Encoding.UTF8.GetBytes(Replies.TryGetValue(context.Request.RawUrl, out reply) ? reply : "<ok/>");
                 context.Response.OutputStream.Write(body, 0, body.Length);
