@@ -34,7 +34,7 @@ namespace BluOs.Tests
         }
 
         /// <summary>
-        /// Requests since the last Clear, status polls left out.
+        /// Requests since the start, status polls left out.
         /// </summary>
         public string[] Requests
         {
@@ -45,11 +45,11 @@ namespace BluOs.Tests
         {
             Device.StartPolling();
             Has("SetPlayerNameFeedback: Kitchen");
-            Clear();
+            Player.Requests.Clear();
         }
 
         /// <summary>
-        /// Waits up to five seconds for each line to be sent since the last Clear.
+        /// Waits up to five seconds for each line to be sent since the last Clear of the joins.
         /// </summary>
         public void Has(params string[] lines)
         {
@@ -64,7 +64,6 @@ namespace BluOs.Tests
         public void Clear()
         {
             _joins.Clear();
-            Player.Requests.Clear();
         }
 
         public void Dispose()
