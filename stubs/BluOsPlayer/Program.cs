@@ -206,8 +206,8 @@ namespace BluOsPlayer
             _service = (string)_data.Element("status").Element("service");
             _title1 = title;
             _secs = 0;
-            _state = "pause";
-            SetState("play");
+            _playingSince = DateTime.Now;
+            _state = "play";
         }
 
         private static void SetState(string state)

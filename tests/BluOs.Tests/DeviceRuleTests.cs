@@ -39,10 +39,7 @@ namespace BluOs.Tests
                 panel.Player.Replies["/Status"] = "<status><service>LocalMusic</service><volume>0</volume></status>";
                 panel.Has("SetServiceNameFeedback: Library", "SetStationImageUrl: " + panel.Player.Address + "/lib.png");
                 var polls = panel.Player.Requests.Count;
-                while (panel.Player.Requests.Count < polls + 2)
-                {
-                    System.Threading.Thread.Sleep(20);
-                }
+                Assert.True(System.Threading.SpinWait.SpinUntil(() => panel.Player.Requests.Count >= polls + 2, 5000));
                 Assert.Single(panel.Joins, "SetServiceNameFeedback: Library");
             }
         }

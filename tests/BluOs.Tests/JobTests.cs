@@ -277,10 +277,7 @@ namespace BluOs.Tests
                 panel.Player.Down = false;
                 panel.Device.ErrorOk();
                 panel.Has("SetPlayerNameFeedback: Kitchen");
-                while (!panel.Player.Requests.Contains("/Status"))
-                {
-                    Thread.Sleep(20);
-                }
+                Assert.True(SpinWait.SpinUntil(() => panel.Player.Requests.Contains("/Status"), 5000));
             }
         }
 
