@@ -505,10 +505,10 @@ namespace BluOs
                 {
                     // Bullet characters in the third title are replaced with a hyphen before the
                     // text is compared, stored and sent.
-                    if (_title3 != responseData.Element("title3").Value.Replace('\u2022', '-'))
+                    var title3 = responseData.Element("title3").Value.Replace('\u2022', '-');
+                    if (_title3 != title3)
                     {
-                        _title3 = responseData.Element("title3").Value;
-                        _title3 = _title3.Replace('\u2022', '-');
+                        _title3 = title3;
                         SetTitle3TextFeedback(_title3);
                     }
                 }
