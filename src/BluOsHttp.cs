@@ -415,7 +415,8 @@ namespace BluOs
 				var evnt = new CEvent(true, false);
 				_httpClient.GetAsyncEx(url, System.Text.Encoding.UTF8, ResponseCallback, new HttpCallbackObject(action, evnt));
 				// Both request paths share one timeout counter. After 10 timed-out requests with
-				// no reply in between, ErrorEvent fires once and the count starts over.
+				// no reply in between, ErrorEvent fires once and the count starts over. A timed-out
+				// request's event is not disposed, as its late reply may still set it.
 				if (!evnt.Wait(4000))
 				{
 					Debug("Get Request Timed Out: " + url);
@@ -427,7 +428,8 @@ namespace BluOs
 						Interlocked.Exchange(ref _timeoutCount, 0);
 					}
 				}
-				evnt.Dispose();
+				else
+					evnt.Dispose();
 			}
 			catch(Exception e)
 			{
@@ -468,7 +470,8 @@ namespace BluOs
 						Interlocked.Exchange(ref _timeoutCount, 0);
 					}
 				}
-				evnt.Dispose();
+				else
+					evnt.Dispose();
 			}
 			catch (Exception e)
 			{
