@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Crestron.SimplSharp;
+using Crestron.SimplSharp.Net;
 using System.Collections.Generic;
 using Crestron.SimplSharp.CrestronXmlLinq;
 
@@ -1078,10 +1079,10 @@ namespace BluOs
         {
             if (_browseContext.SearchKey != null)
             {
-                // The search text is added to the query as typed, and the search becomes a history
+                // The search text is URL encoded into the query, and the search becomes a history
                 // level so that back returns from it.
-                _browseHistory.Push(new BrowseHistoryItem("/Browse?key=" + _browseContext.SearchKey + "&q=" + SearchText, _browseContext.Start));
-                _httpComm.Get(_deviceAddress + "/Browse?key=" + _browseContext.SearchKey + "&q=" + SearchText, ParseBrowseResponse);
+                _browseHistory.Push(new BrowseHistoryItem("/Browse?key=" + _browseContext.SearchKey + "&q=" + HttpUtility.UrlEncode(SearchText), _browseContext.Start));
+                _httpComm.Get(_deviceAddress + "/Browse?key=" + _browseContext.SearchKey + "&q=" + HttpUtility.UrlEncode(SearchText), ParseBrowseResponse);
             }
         }
 

@@ -1,7 +1,6 @@
 // Stand-in for Crestron's SIMPL# SDK, which exists only on Crestron control processors: URL
-// encoding and an HTTP client handed on to .NET's own System.Net classes.
+// encoding and an HTTP client handed on to .NET's own Uri and System.Net.Http classes.
 using System;
-using System.Net;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -10,9 +9,12 @@ namespace Crestron.SimplSharp.Net
 {
     public static class HttpUtility
     {
+        /// <summary>
+        /// Percent-encodes every reserved character, a space as %20; null stays null.
+        /// </summary>
         public static string UrlEncode(string text)
         {
-            return WebUtility.UrlEncode(text);
+            return text == null ? null : Uri.EscapeDataString(text);
         }
     }
 }
