@@ -134,8 +134,8 @@ namespace BluOs
             _browseHistory = new Stack<BrowseHistoryItem>(100);
             _currentService = new Service();
 
-            _currentNavSelection = 0;
-            _playing = 0;
+            _currentNavSelection = NavBrowse;
+            _playing = (ushort) GeneralPlaybackStates.Stopped;
             _shuffleMode = 0;
             _repeatMode = 0;
 
@@ -632,7 +632,7 @@ namespace BluOs
                     {
                         if (_trackCurrentTime != ushort.Parse(responseData.Element("secs").Value))
                         {
-                            SetTrackLengthVisibility(1);
+                            SetTrackLengthVisibility(Show);
 
                             _trackCurrentTime = ushort.Parse(responseData.Element("secs").Value);
                             var minutes = _trackCurrentTime / 60;
@@ -660,7 +660,7 @@ namespace BluOs
                 {
                     // Without a total length, for example on a live stream, the whole track time
                     // display is hidden.
-                    SetTrackLengthVisibility(0);
+                    SetTrackLengthVisibility(Hide);
                 }
 
                 // Evaluate Volume Level
@@ -766,8 +766,8 @@ namespace BluOs
                 {
                     SetMainListItemType(i, ListItemTypeText);
                     SetMainListItemText2(i, string.Empty);
-                    SetMainListItemContextMenuVisibility(i, 0);
-                    SetMainListItemAutoPlayVisibility(i, 0);
+                    SetMainListItemContextMenuVisibility(i, Hide);
+                    SetMainListItemAutoPlayVisibility(i, Hide);
                 }
                 
                 SetMainListTitle("Presets");
@@ -837,8 +837,8 @@ namespace BluOs
                 for (ushort i = 1; i <= _queueContext.Items.Count; i++)
                 {
                     SetMainListItemType(i, ListItemTypeText);
-                    SetMainListItemContextMenuVisibility(i, 1);
-                    SetMainListItemAutoPlayVisibility(i, 0);
+                    SetMainListItemContextMenuVisibility(i, Show);
+                    SetMainListItemAutoPlayVisibility(i, Hide);
                 }
 
                 UpdateQueueItems();
@@ -1214,7 +1214,7 @@ namespace BluOs
                 {
                     SetMainListItemImageUrl(k, _deviceAddress + item.Image);
                 }
-                SetMainListItemImageVisibility(k, 1);
+                SetMainListItemImageVisibility(k, Show);
                 SetMainListItemText1(k, item.Name);
                 k++;
             }
@@ -1271,11 +1271,11 @@ namespace BluOs
                 if (_services.ContainsKey(item.Service))
                 {
                     SetMainListItemImageUrl(i, _deviceAddress + _services[item.Service].Icon);
-                    SetMainListItemImageVisibility(i, 1);
+                    SetMainListItemImageVisibility(i, Show);
                 }
                 else
                 {
-                    SetMainListItemImageVisibility(i, 0);
+                    SetMainListItemImageVisibility(i, Hide);
                 }
                 i++;
             }
