@@ -222,7 +222,7 @@ namespace BluOs
 
 		public BrowseItem()
 		{
-			Type = 7;
+			Type = BluOsDevice.ListItemTypeText;
 			Text1 = string.Empty;
 			Text2 = string.Empty;
 			HasImage = false;
@@ -232,7 +232,7 @@ namespace BluOs
 
 		public BrowseItem(string text)
 		{
-			Type = 7;
+			Type = BluOsDevice.ListItemTypeText;
 			Text1 = text;
 			Text2 = string.Empty;
 			HasImage = false;
@@ -251,62 +251,62 @@ namespace BluOs
 				{
 					// Link
 					case "link":
-						Type = 0;
+						Type = BluOsDevice.ListItemTypeLink;
 						break;
 
 					// Audio File
 					case "audio":
-						Type = 1;
+						Type = BluOsDevice.ListItemTypeAudio;
 						break;
 
 					// Artist
 					case "artist":
-						Type = 2;
+						Type = BluOsDevice.ListItemTypeArtist;
 						break;
 
 					// Composer
 					case "composer":
-						Type = 3;
+						Type = BluOsDevice.ListItemTypeComposer;
 						break;
 
 					// Album
 					case "album":
-						Type = 4;
+						Type = BluOsDevice.ListItemTypeAlbum;
 						break;
 
 					// Playlist
 					case "playlist":
-						Type = 5;
+						Type = BluOsDevice.ListItemTypePlaylist;
 						break;
 
 					// Track
 					case "track":
-						Type = 6;
+						Type = BluOsDevice.ListItemTypeTrack;
 						break;
 
 					// Text
 					case "text":
-						Type = 7;
+						Type = BluOsDevice.ListItemTypeText;
 						break;
 
 					// Section
 					case "section":
-						Type = 8;
+						Type = BluOsDevice.ListItemTypeSection;
 						break;
 
 					// Folder
 					case "folder":
-						Type = 9;
+						Type = BluOsDevice.ListItemTypeFolder;
 						break;
 
 					default:
-						Type = 7;
+						Type = BluOsDevice.ListItemTypeText;
 						break;
 				}
 			}
 			else
 			{
-				Type = 7;
+				Type = BluOsDevice.ListItemTypeText;
 			}
 
 			Text1 = data.Attribute("text") != null ? data.Attribute("text").Value : string.Empty;
@@ -342,7 +342,7 @@ namespace BluOs
 				PlayUrl = data.Attribute("playURL").Value;
 				// For albums and playlists, playURL also serves as the autoplay URL unless
 				// autoplayURL overrides it below.
-				if (Type == 4 || Type == 5)
+				if (Type == BluOsDevice.ListItemTypeAlbum || Type == BluOsDevice.ListItemTypePlaylist)
 				{
 					AutoPlayUrl = PlayUrl;
 					AutoPlayState = 1;
