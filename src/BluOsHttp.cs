@@ -354,8 +354,6 @@ namespace BluOs
 				AutoPlayUrl = data.Attribute("autoplayURL").Value;
 				AutoPlayState = 1;
 			}
-			else
-				AutoPlayState = AutoPlayState == 1 ? (ushort)1 : (ushort)0;
 
 			if (data.Attribute("contextMenuKey") != null)
 			{
