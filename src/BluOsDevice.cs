@@ -957,7 +957,7 @@ namespace BluOs
                     _queueContext.ContextIndex = i;
                     // The queue context menu uses a fixed three-item menu. ContextMenuItemSelect
                     // relies on this order: 1 plays, 2 deletes, 3 clears.
-                    _contextMenuResults = BrowseContext.QueueContext();
+                    _contextMenuResults = BrowseContext.QueueContextMenu();
                     SetContextMenuItemText(1, _contextMenuResults.Items[0].Text1);
                     SetContextMenuItemText(2, _contextMenuResults.Items[1].Text1);
                     SetContextMenuItemText(3, _contextMenuResults.Items[2].Text1);

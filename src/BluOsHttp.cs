@@ -160,7 +160,7 @@ namespace BluOs
 			}
 		}
 
-		public static BrowseContext QueueContext()
+		public static BrowseContext QueueContextMenu()
 		{
 			var ctx = new BrowseContext();
 			ctx.Items.Add(new BrowseItem("Play Now"));
